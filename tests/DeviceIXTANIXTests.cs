@@ -44,6 +44,15 @@ namespace IXTANIX.Communication.Tests
             File.Delete(mPath);
         }
 
+        private void Replug(string ids)
+        {
+            Unplug();
+            WaitFor(Status.RECONNECTING);
+            Assert.False(mDevice.IsConnected());
+            Plug(ids);
+            WaitFor(Status.CONNECTED);
+        }
+
         private void WaitFor(Status status)
         {
             Stopwatch lWatch = Stopwatch.StartNew();
@@ -78,24 +87,14 @@ namespace IXTANIX.Communication.Tests
             mDevice.Open();
             WaitFor(Status.CONNECTED);
 
-            Unplug();
-            WaitFor(Status.RECONNECTING);
-            Assert.False(mDevice.IsConnected());
-            Plug("1234 7 9 9 9 9");
-            WaitFor(Status.CONNECTED);
+            Replug("1234 7 9 9 9 9");
             Assert.Equal(0, mIdChanges);
             Assert.Equal(9, mDevice.DeviceID.VersionBase);
 
-            Unplug();
-            WaitFor(Status.RECONNECTING);
-            Plug("4321 7 9 9 9 9");
-            WaitFor(Status.CONNECTED);
+            Replug("4321 7 9 9 9 9");
             Assert.Equal(1, mIdChanges);
 
-            Unplug();
-            WaitFor(Status.RECONNECTING);
-            Plug("4321 8 9 9 9 9");
-            WaitFor(Status.CONNECTED);
+            Replug("4321 8 9 9 9 9");
             Assert.Equal(2, mIdChanges);
             Assert.Equal(1, mNewDevices);
         }
@@ -135,10 +134,7 @@ namespace IXTANIX.Communication.Tests
             Plug("1234 7 1 3 2 5");
             mDevice.Open();
             WaitFor(Status.CONNECTED);
-            Unplug();
-            WaitFor(Status.RECONNECTING);
-            Plug("4321 7 1 3 2 5");
-            WaitFor(Status.CONNECTED);
+            Replug("4321 7 1 3 2 5");
 
             Assert.Equal(0, lRemovedCalls);
             Assert.Equal(1, mNewDevices);
