@@ -14,7 +14,7 @@ namespace IXTANIX.Communication.Tests
     public class DeviceIXTANIXTests : IDisposable
     {
         private readonly string mPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".device");
-        private readonly DeviceIXTANIX mDevice;
+        private DeviceIXTANIX mDevice;
         private int mNewDevices;
         private int mIdChanges;
 
@@ -30,6 +30,26 @@ namespace IXTANIX.Communication.Tests
         {
             mDevice.Close();
             File.Delete(mPath);
+        }
+
+        /// <summary>
+        /// A device whose Disconnect fails once the device is gone, as a link to an unplugged device may
+        /// </summary>
+        private class FailingDisconnectDevice : StandInDevice
+        {
+            private readonly string mPath;
+
+            public FailingDisconnectDevice(string path) : base(path)
+            {
+                mPath = path;
+            }
+
+            protected override void Disconnect()
+            {
+                base.Disconnect();
+                if (!File.Exists(mPath))
+                    throw new IOException("The device is gone: " + mPath);
+            }
         }
 
         private void Plug(string ids)
@@ -119,6 +139,39 @@ namespace IXTANIX.Communication.Tests
             Assert.Equal(Status.DISCONNECTED, mDevice.GetConnectionStatus());
             Assert.Equal(1, mNewDevices);
             Assert.Equal(0, mIdChanges);
+        }
+
+        [Fact]
+        public void CloseWhileConnectingOrReconnectingIsKept()
+        {
+            EventHandler lClose = (sender, e) => mDevice.Close();
+            mDevice.NewDeviceEvent += lClose;
+            Plug("1234 7 1 3 2 5");
+            mDevice.Open();
+            Thread.Sleep(1600);
+            Assert.Equal(Status.DISCONNECTED, mDevice.GetConnectionStatus());
+            Assert.Equal(1, mNewDevices);
+
+            mDevice.NewDeviceEvent -= lClose;
+            mDevice.IdChangeEvent += lClose;
+            mDevice.Open();
+            WaitFor(Status.CONNECTED);
+            Unplug();
+            WaitFor(Status.RECONNECTING);
+            Plug("4321 7 1 3 2 5");
+            Thread.Sleep(1600);
+            Assert.Equal(Status.DISCONNECTED, mDevice.GetConnectionStatus());
+            Assert.Equal(1, mIdChanges);
+        }
+
+        [Fact]
+        public void FailingDisconnectKeepsReconnecting()
+        {
+            mDevice = new FailingDisconnectDevice(mPath);
+            Plug("1234 7 1 3 2 5");
+            mDevice.Open();
+            WaitFor(Status.CONNECTED);
+            Replug("1234 7 1 3 2 5");
         }
 
         [Fact]

@@ -230,7 +230,7 @@ namespace IXTANIX.Communication
                                 ReadDeviceID();
                                 if (mNewDeviceEvent != null)
                                     mNewDeviceEvent(this, EventArgs.Empty);
-                                Status = ConnectionStatus.CONNECTED;
+                                Interlocked.CompareExchange<ConnectionStatus>(ref Status, ConnectionStatus.CONNECTED, ConnectionStatus.CONNECTING);
                             }
                             catch (Exception)
                             {
@@ -247,8 +247,15 @@ namespace IXTANIX.Communication
                             catch (Exception)
                             {
                                 // Close connection and reconnect
-                                Disconnect();
-                                Status = ConnectionStatus.RECONNECTING;
+                                try
+                                {
+                                    Disconnect();
+                                }
+                                catch (Exception)
+                                {
+                                    // Do not leave anything
+                                }
+                                Interlocked.CompareExchange<ConnectionStatus>(ref Status, ConnectionStatus.RECONNECTING, ConnectionStatus.CONNECTED);
                             }
                             break;
 
@@ -266,12 +273,19 @@ namespace IXTANIX.Communication
                                     if (mIDChangeEvent != null)
                                         mIDChangeEvent(this, EventArgs.Empty);
                                 }
-                                Status = ConnectionStatus.CONNECTED;
+                                Interlocked.CompareExchange<ConnectionStatus>(ref Status, ConnectionStatus.CONNECTED, ConnectionStatus.RECONNECTING);
                             }
                             catch (Exception)
                             {
                                 // Close connection and continue reconnecting
-                                Disconnect();
+                                try
+                                {
+                                    Disconnect();
+                                }
+                                catch (Exception)
+                                {
+                                    // Do not leave anything
+                                }
                             }
                             break;
                         case ConnectionStatus.DISCONNECTED:
