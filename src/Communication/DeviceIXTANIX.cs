@@ -263,8 +263,7 @@ namespace IXTANIX.Communication
                             try
                             {
                                 Connect();
-                                ConnectedDeviceID lDevID = new ConnectedDeviceID();
-                                lDevID = DeviceID;
+                                ConnectedDeviceID lDevID = DeviceID;
                                 ReadDeviceID();
                                 if (lDevID.IDEquipo != DeviceID.IDEquipo ||
                                    lDevID.NumeroSerie != DeviceID.NumeroSerie)
