@@ -218,8 +218,8 @@ namespace IXTANIX.Communication
         {
             try
             {
-                bool status = false;
-                while (!status)
+                bool endThread = false;
+                while (!endThread)
                 {
                     switch (Status)
                     {
@@ -292,7 +292,7 @@ namespace IXTANIX.Communication
                             try
                             {
                                 Disconnect();
-                                status = true;
+                                endThread = true;
 
                             }
                             catch (Exception)
